@@ -35,6 +35,10 @@ namespace JtlResultsExtractor
                     Console.WriteLine("Do you wish to start parsing? (y/n)");
                     ctrlPressed = Console.ReadKey();
                 }
+                if (ctrlPressed.Key == ConsoleKey.N)
+                {
+                    return;
+                }
             }
 
             var parsedResults = new List<string>() { "Test 1" };
@@ -71,13 +75,12 @@ namespace JtlResultsExtractor
             var filename = "_parsed_results.csv";
             if (false == isFirstStart)
             {
-                // The default name already passes this check, so the prompt never shows unless the
-                // name is changed first.
-                while (filename.Length < 3)
+                do
                 {
                     Console.WriteLine("\nPlease enter a filename for the output csv (at least 3 chars long):");
                     filename = Console.ReadLine();
                 }
+                while (filename.Length < 3);
             }
             SaveResultsAsCsv(Path.Combine(testsResultsLocation, filename), parsedResults);
             Console.WriteLine("[Press any key to continue]");

@@ -19,6 +19,7 @@ namespace JtlResultsExtractor.Tests
         };
 
         readonly string resultsFolder = Directory.CreateTempSubdirectory().FullName;
+        readonly string emptyFolder = Directory.CreateTempSubdirectory().FullName;
 
         public ProgramTests()
         {
@@ -32,6 +33,7 @@ namespace JtlResultsExtractor.Tests
         public void Dispose()
         {
             Directory.Delete(resultsFolder, true);
+            Directory.Delete(emptyFolder, true);
         }
 
         [Fact]
@@ -43,6 +45,31 @@ namespace JtlResultsExtractor.Tests
             Assert.Contains(string.Format("[ERROR] @{0} -> 2.line: Wrong format!",
                 Path.Combine(resultsFolder, "log_T3.jtl")), output);
             Assert.DoesNotContain("Do you wish to start parsing?", output);
+        }
+
+        [Fact]
+        public void PromptedRunAsksAgainUntilEachAnswerIsValid()
+        {
+            var output = Run(emptyFolder, string.Format("{0}\n{1}\nxyab\nout.csv\nk", emptyFolder, resultsFolder));
+
+            Assert.Equal(2, Count(output, "Please enter valid tests result folder path:"));
+            Assert.Equal(2, Count(output, "Do you wish to start parsing? (y/n)"));
+            Assert.Equal(2, Count(output, "Please enter a filename for the output csv (at least 3 chars long):"));
+            Assert.Equal(ExpectedSummary, File.ReadAllLines(Path.Combine(resultsFolder, "out.csv")));
+            Assert.False(File.Exists(Path.Combine(resultsFolder, "_parsed_results.csv")));
+        }
+
+        [Fact]
+        public void PromptedRunAnsweredNoWritesNothing()
+        {
+            Run(emptyFolder, string.Format("{0}\nn", resultsFolder));
+
+            Assert.Empty(Directory.GetFiles(resultsFolder, "*.csv"));
+        }
+
+        static int Count(string text, string part)
+        {
+            return text.Split(part).Length - 1;
         }
 
         void WriteJtl(string name, params string[] rows)
