@@ -62,11 +62,11 @@ namespace JtlResultsExtractor
                     var sum = latencies.Sum();
                     // An empty latency list gives 0 / 0, which formats as NaN rather than
                     // throwing.
-                    var avgLatency = (double)(sum / latencies.Count);
-                    // Both values are double, so the division is floating-point and the cast
-                    // changes nothing. Example: 4 latencies summing 2000 ms give 4 / (2000 / 1000)
+                    var avgLatency = sum / latencies.Count;
+                    // The divisor is double, so the division is floating-point. Example: 4 latencies
+                    // summing 2000 ms give 4 / (2000 / 1000)
                     // = 2 operations per second; a zero sum gives infinity.
-                    var avgOpPerSec = (double)(latencies.Count / (sum / 1000));
+                    var avgOpPerSec = latencies.Count / (sum / 1000);
                     parsedResults.Add(string.Format("{0}{1}{2:0.00}{1}{3:0.00}", GetTestTitle(path), ColumnSeparator,
                         avgLatency, avgOpPerSec));
                 }
