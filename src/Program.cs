@@ -29,13 +29,13 @@ namespace JtlResultsExtractor
             Console.WriteLine(string.Format("Found {0} .jtl files.", logFilesPaths.Length));
             if (false == isFirstStart)
             {
-                var ctrlPressed = new ConsoleKeyInfo();
-                while (ctrlPressed.Key != ConsoleKey.Y && ctrlPressed.Key != ConsoleKey.N)
+                var pressedKey = new ConsoleKeyInfo();
+                while (pressedKey.Key != ConsoleKey.Y && pressedKey.Key != ConsoleKey.N)
                 {
                     Console.WriteLine("Do you wish to start parsing? (y/n)");
-                    ctrlPressed = Console.ReadKey();
+                    pressedKey = Console.ReadKey();
                 }
-                if (ctrlPressed.Key == ConsoleKey.N)
+                if (pressedKey.Key == ConsoleKey.N)
                 {
                     return;
                 }
