@@ -120,14 +120,14 @@ namespace JtlResultsExtractor
                     lineCnt++;
                     try
                     {
-                        var lineReaded = sr.ReadLine()
+                        var columns = sr.ReadLine()
                             .Split(',');
                         var iter = 0;
                         foreach (var columnId in columnIds)
                         {
                             // A short row throws IndexOutOfRange, so it is reported and skipped,
                             // but columns already added for that row stay, leaving lists uneven.
-                            fetchedLines[iter++].Add(lineReaded[columnId]);
+                            fetchedLines[iter++].Add(columns[columnId]);
                         }
                     }
                     catch (Exception)
